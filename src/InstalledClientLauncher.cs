@@ -67,7 +67,7 @@ namespace PerceptionInstaller
             }
         }
 
-        private static void Release(object value)
+        internal static void Release(object value)
         {
             if (value != null && Marshal.IsComObject(value))
             {

@@ -255,7 +255,17 @@ namespace PerceptionInstaller
 				{
 					EnsureCache();
 					string download = Path.Combine(cacheDirectory, item.FileName);
-					await DownloadAsync(item, download);
+					if (Offline && item == DownloadPlan.Client)
+					{
+						await Task.Run(delegate
+						{
+							ExtractClient(download);
+						});
+					}
+					else
+					{
+						await DownloadAsync(item, download);
+					}
 					// The client goes through the MSI path. Runtimes run their own installers and
 					// are verified afterwards.
 					if (item == DownloadPlan.Client)
@@ -359,6 +369,28 @@ namespace PerceptionInstaller
 			// Catches a cancellation the downloader finished without throwing, so a partial file
 			// is never installed.
 			cancellation.Token.ThrowIfCancellationRequested();
+		}
+
+		private async Task InstallClientAsync(string download, string target)
+		{
+			Phase("下载已校验，正在安装 " + DownloadPlan.Client.Name + "。");
+			string installed = target;
+			bool versioned;
+			try
+			{
+				versioned = await Task.Run(() => ProcessInstall.InstallMsi(download, target));
+			}
+			catch (ProcessInstall.MsiInstallException exception) when (exception.SourceUnavailable)
+			{
+				// The old version's package source is gone, so the upgrade cannot remove it; the
+				// new version goes into a folder of its own beside it instead.
+				installed = InstallationLocation.ChooseIndependentDirectory(target);
+				Phase("原版本的安装来源已不可用，正在将新版安装到 " + installed + "。");
+				versioned = await Task.Run(() => ProcessInstall.InstallMsi(download, installed, exception.PreviousProductCode));
+				installedIndependently = true;
+			}
+			shortcutWarning = DesktopShortcutRepair.CheckAfterInstall(installed, versioned);
+			completedTarget = installed;
 		}
 
 		private static string NewDownloadDirectory()
