@@ -20,7 +20,7 @@ namespace PerceptionInstaller
             CdnBaseAddress + "Perception.Client.msi", 114200576, "D5F370D0D8482A0E2254D9E95B417C868B5AE95DD3D3E043C43AC6B3294B40D6");
 
         /// <summary>
-        /// Runtimes come first, because the client needs them once msiexec starts it.
+        /// The missing runtimes come first, so they are in place before the client that needs them.
         /// </summary>
         internal static List<DownloadItem> Create(bool hasDotNet8, bool hasWebView2, bool includeClient)
         {
