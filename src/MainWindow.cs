@@ -73,15 +73,15 @@ namespace PerceptionInstaller
 				// offered in its place.
 				string previousDirectory = ((conflict == null) ? InstallationLocation.ReadPreviousDirectory(registration) : null);
 				registrationLocked = previousDirectory != null;
-				ParentPath.Text = previousDirectory ?? InstallationLocation.DefaultDirectory;
-				BrowseButton.IsEnabled = (ParentPath.IsEnabled = !registrationLocked);
+				InstallDirectory.Text = previousDirectory ?? InstallationLocation.DefaultDirectory;
+				BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = !registrationLocked);
 				if (conflict != null)
 				{
 					registrationInvalid = true;
 					// Shows the registered path read-only so the user can see which installation
 					// conflicts.
-					ParentPath.Text = registration.Directory ?? "";
-					BrowseButton.IsEnabled = (ParentPath.IsEnabled = (InstallButton.IsEnabled = false));
+					InstallDirectory.Text = registration.Directory ?? "";
+					BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = (InstallButton.IsEnabled = false));
 					Fail(conflict);
 				}
 				else if (registrationLocked)
@@ -95,8 +95,8 @@ namespace PerceptionInstaller
 				// If the registration cannot be read, installing is blocked rather than falling
 				// back to the default directory.
 				registrationInvalid = true;
-				ParentPath.Text = "";
-				BrowseButton.IsEnabled = (ParentPath.IsEnabled = (InstallButton.IsEnabled = false));
+				InstallDirectory.Text = "";
+				BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = (InstallButton.IsEnabled = false));
 				Status.Text = "无法确认原安装登记，未改用其他目录：" + ex.Message;
 			}
 			// Closing is refused while busy. A download can be cancelled, and the window then
@@ -126,13 +126,13 @@ namespace PerceptionInstaller
 			using (System.Windows.Forms.FolderBrowserDialog folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog
 			{
 				Description = "选择完整安装目录",
-				SelectedPath = ParentPath.Text,
+				SelectedPath = InstallDirectory.Text,
 				ShowNewFolderButton = true
 			})
 			{
 				if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
-					ParentPath.Text = folderBrowserDialog.SelectedPath;
+					InstallDirectory.Text = folderBrowserDialog.SelectedPath;
 				}
 			}
 		}
@@ -167,7 +167,7 @@ namespace PerceptionInstaller
 				}
 				try
 				{
-					await RunAsync(InstallationLocation.Validate(ParentPath.Text));
+					await RunAsync(InstallationLocation.Validate(InstallDirectory.Text));
 				}
 				catch (Exception ex)
 				{
@@ -199,7 +199,7 @@ namespace PerceptionInstaller
 			installing = value;
 			// Each control combines every blocking flag, so a pending restart, a locked or invalid
 			// registration, or a finished install never re-enables it.
-			ParentPath.IsEnabled = (BrowseButton.IsEnabled = !value && !restartRequired && completedTarget == null && !registrationLocked && !registrationInvalid);
+			InstallDirectory.IsEnabled = (BrowseButton.IsEnabled = !value && !restartRequired && completedTarget == null && !registrationLocked && !registrationInvalid);
 			InstallButton.IsEnabled = !value && !restartRequired && !registrationInvalid;
 			RuntimeButton.IsEnabled = !value && !restartRequired && completedTarget == null;
 			if (!value)
