@@ -11,7 +11,7 @@ namespace PerceptionInstaller
     internal static class CdnDownload
     {
         // The window shows the attempt as "n/3", so this count is part of what the user reads.
-        private const int Reconnects = 3;
+        internal const int Reconnects = 3;
 
         private static readonly HttpClient Client = new HttpClient();
 

@@ -13,7 +13,8 @@ namespace PerceptionInstaller
 
         internal static readonly DownloadItem WebView2 = Item("WebView2 运行库", "MicrosoftEdgeWebView2RuntimeInstallerX64.exe", 0, null);
 
-        // The same package that the offline build embeds, so it carries the same pinned figures.
+        // The same package that the offline build embeds, so ExtractClient checks its copy against
+        // these figures.
         internal static readonly DownloadItem Client = Item("知觉涌现", "Perception.Client.msi",
             114200576, "D5F370D0D8482A0E2254D9E95B417C868B5AE95DD3D3E043C43AC6B3294B40D6");
 

@@ -357,7 +357,7 @@ namespace PerceptionInstaller
 			{
 				if (downloading)
 				{
-					Status.Text = (p.IsReconnecting ? $"连接暂时中断，正在自动重连（第 {p.Attempt}/{3} 次）…" : ("正在下载 " + item.Name + "。"));
+					Status.Text = (p.IsReconnecting ? $"连接暂时中断，正在自动重连（第 {p.Attempt}/{CdnDownload.Reconnects} 次）…" : ("正在下载 " + item.Name + "。"));
 					InstallProgress.IsIndeterminate = p.IsVerifying;
 					if (!p.IsVerifying)
 					{
@@ -424,7 +424,7 @@ namespace PerceptionInstaller
 			using (SHA256 sha = SHA256.Create())
 			{
 				string hash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
-				if (input.Length != 114200576 || !string.Equals(hash, "D5F370D0D8482A0E2254D9E95B417C868B5AE95DD3D3E043C43AC6B3294B40D6", StringComparison.Ordinal))
+				if (input.Length != DownloadPlan.Client.Size || !string.Equals(hash, DownloadPlan.Client.Sha256, StringComparison.Ordinal))
 				{
 					throw new IOException("离线客户端完整性校验失败，请重新获取安装包。");
 				}
