@@ -71,17 +71,17 @@ namespace PerceptionInstaller
 				string conflict = InstallerUpgrade.DescribeConflict(registration, "1.8.20261201.2", "1.8.1088", "{8EAE6869-BAB0-4C62-A9D4-795792E7139A}");
 				// A conflict blocks reuse of the registered directory, so the default is never
 				// offered in its place.
-				string previousDirectory = ((conflict == null) ? InstallationLocation.ReadPreviousDirectory(registration) : null);
+				string previousDirectory = conflict == null ? InstallationLocation.ReadPreviousDirectory(registration) : null;
 				registrationLocked = previousDirectory != null;
 				InstallDirectory.Text = previousDirectory ?? InstallationLocation.DefaultDirectory;
-				BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = !registrationLocked);
+				BrowseButton.IsEnabled = InstallDirectory.IsEnabled = !registrationLocked;
 				if (conflict != null)
 				{
 					registrationInvalid = true;
 					// Shows the registered path read-only so the user can see which installation
 					// conflicts.
 					InstallDirectory.Text = registration.Directory ?? "";
-					BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = (InstallButton.IsEnabled = false));
+					BrowseButton.IsEnabled = InstallDirectory.IsEnabled = InstallButton.IsEnabled = false;
 					Fail(conflict);
 				}
 				else if (registrationLocked)
@@ -96,7 +96,7 @@ namespace PerceptionInstaller
 				// back to the default directory.
 				registrationInvalid = true;
 				InstallDirectory.Text = "";
-				BrowseButton.IsEnabled = (InstallDirectory.IsEnabled = (InstallButton.IsEnabled = false));
+				BrowseButton.IsEnabled = InstallDirectory.IsEnabled = InstallButton.IsEnabled = false;
 				Status.Text = "无法确认原安装登记，未改用其他目录：" + ex.Message;
 			}
 			// Closing is refused while busy. A download can be cancelled, and the window then
@@ -199,7 +199,7 @@ namespace PerceptionInstaller
 			installing = value;
 			// Each control combines every blocking flag, so a pending restart, a locked or invalid
 			// registration, or a finished install never re-enables it.
-			InstallDirectory.IsEnabled = (BrowseButton.IsEnabled = !value && !restartRequired && completedTarget == null && !registrationLocked && !registrationInvalid);
+			InstallDirectory.IsEnabled = BrowseButton.IsEnabled = !value && !restartRequired && completedTarget == null && !registrationLocked && !registrationInvalid;
 			InstallButton.IsEnabled = !value && !restartRequired && !registrationInvalid;
 			RuntimeButton.IsEnabled = !value && !restartRequired && completedTarget == null;
 			if (!value)
@@ -283,7 +283,7 @@ namespace PerceptionInstaller
 				ProgressText.Text = "";
 				if (completedTarget != null)
 				{
-					Status.Text = (string.IsNullOrEmpty(shortcutWarning) ? "安装完成。可从桌面的知觉涌现快捷方式启动。点击“完成”退出安装程序；勾选下方选项可同时启动软件。" : ("程序已安装，但桌面入口仍需处理：" + shortcutWarning + "。可勾选下方选项并点击“完成”打开新版。"));
+					Status.Text = string.IsNullOrEmpty(shortcutWarning) ? "安装完成。可从桌面的知觉涌现快捷方式启动。点击“完成”退出安装程序；勾选下方选项可同时启动软件。" : "程序已安装，但桌面入口仍需处理：" + shortcutWarning + "。可勾选下方选项并点击“完成”打开新版。";
 					if (!string.IsNullOrEmpty(shortcutWarning))
 					{
 						Status.Foreground = Brushes.Firebrick;
@@ -297,7 +297,7 @@ namespace PerceptionInstaller
 				}
 				if (installedIndependently && completedTarget != null)
 				{
-					Status.Text = Status.Text + " 新版已安装到 " + completedTarget + "，会继续使用原有配置和脚本。";
+					Status.Text += " 新版已安装到 " + completedTarget + "，会继续使用原有配置和脚本。";
 				}
 			}
 			catch (OperationCanceledException)
@@ -326,7 +326,7 @@ namespace PerceptionInstaller
 				}
 				else if (cacheDirectory != null)
 				{
-					Status.Text = Status.Text + " 安装日志保留在 " + cacheDirectory + "。";
+					Status.Text += " 安装日志保留在 " + cacheDirectory + "。";
 				}
 			}
 			finally
@@ -357,13 +357,13 @@ namespace PerceptionInstaller
 			{
 				if (downloading)
 				{
-					Status.Text = (p.IsReconnecting ? $"连接暂时中断，正在自动重连（第 {p.Attempt}/{CdnDownload.Reconnects} 次）…" : ("正在下载 " + item.Name + "。"));
+					Status.Text = p.IsReconnecting ? $"连接暂时中断，正在自动重连（第 {p.Attempt}/{CdnDownload.Reconnects} 次）…" : "正在下载 " + item.Name + "。";
 					InstallProgress.IsIndeterminate = p.IsVerifying;
 					if (!p.IsVerifying)
 					{
 						InstallProgress.Value = p.Percent;
 					}
-					ProgressText.Text = (p.IsVerifying ? "正在校验下载文件…" : $"{p.Percent}% · {(double)p.Received / 1000000.0:F1} / {(double)p.Total / 1000000.0:F1} MB · {(double)p.BytesPerSecond / 1000000.0:F1} MB/s");
+					ProgressText.Text = p.IsVerifying ? "正在校验下载文件…" : $"{p.Percent}% · {p.Received / 1000000.0:F1} / {p.Total / 1000000.0:F1} MB · {p.BytesPerSecond / 1000000.0:F1} MB/s";
 				}
 			}), cancellation.Token);
 			// Catches a cancellation the downloader finished without throwing, so a partial file
