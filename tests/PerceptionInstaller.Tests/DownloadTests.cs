@@ -101,16 +101,19 @@ public class DownloadTests : IDisposable
     [Fact]
     public async Task CancellingAStalledDownloadThrowsCancelled()
     {
-        Task server = Task.Run(async () =>
+        using (CancellationTokenSource cancellation = new CancellationTokenSource())
         {
-            HttpListenerContext context = await listener.GetContextAsync();
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, 1000);
-        });
-        using (CancellationTokenSource cancellation = new CancellationTokenSource(500))
-        {
+            Task server = Task.Run(async () =>
+            {
+                HttpListenerContext context = await listener.GetContextAsync();
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, 1000);
+                // Cancelled only once the request has arrived, so a slow start cannot leave the
+                // server waiting for a request that was cancelled before it was sent.
+                cancellation.CancelAfter(300);
+            });
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => CdnDownload.DownloadAsync(Item(body), file, new Reports(), cancellation.Token));
+            await server;
         }
-        await server;
     }
 }
